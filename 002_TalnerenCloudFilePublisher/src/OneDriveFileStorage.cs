@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
-using Talneren.CloudFilePublisher.Storage;
 
 namespace Talneren.CloudFilePublisher
 {
