@@ -4,6 +4,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using Talneren.CloudFilePublisher;
 using Xunit;
 
@@ -16,7 +17,7 @@ namespace Talneren.Tests
 		private readonly string _owner = "owner-" + Guid.NewGuid();
 
 		[Fact]
-		public void OneDriveUploadsPublishesRenamesAndDownloads()
+		public async Task OneDriveUploadsPublishesRenamesAndDownloads()
 		{
 			var storage = new OneDriveFileStorage(_owner);
 			var file = storage.UploadFile("docs/contract.txt", _bytes);
@@ -26,7 +27,7 @@ namespace Talneren.Tests
 
 			var client = new HttpClient();
 			client.DefaultRequestHeaders.Add("Authorization", "Bearer " + _owner);
-			Assert.Equal(_bytes, client.GetByteArrayAsync(link).Result);
+			Assert.Equal(_bytes, await client.GetByteArrayAsync(link));
 			Assert.Equal(file.Id, storage.UploadFile("docs/signed.txt", _bytes).Id);
 			Assert.Equal(_bytes, storage.DownloadFileFromPersonalStorage(file.Id));
 			Assert.Equal(_bytes, storage.DownloadFileFromStorage(file.DriveId, file.Id));
@@ -45,7 +46,7 @@ namespace Talneren.Tests
 		}
 
 		[Fact]
-		public void DiskUploadsTagsPublishesAndDownloads()
+		public async Task DiskUploadsTagsPublishesAndDownloads()
 		{
 			var storage = new YandexDiskFileStorage(_owner);
 
@@ -53,11 +54,11 @@ namespace Talneren.Tests
 			var publicUrl = storage.PublishFile(result.PathToFile);
 
 			Assert.Equal("Contract/Rec1/contract.txt", result.PathToFile);
-			Assert.Equal(_bytes, new HttpClient().GetByteArrayAsync(publicUrl).Result);
+			Assert.Equal(_bytes, await new HttpClient().GetByteArrayAsync(publicUrl));
 			Assert.Equal(_bytes, storage.DownloadFileFromStorage(result.PathToFile));
 			var client = new HttpClient();
 			client.DefaultRequestHeaders.Add("Authorization", _owner);
-			var resource = JObject.Parse(client.GetStringAsync(_server.BaseUrl + "/v1/disk/resources?path=Contract/Rec1/contract.txt").Result);
+			var resource = JObject.Parse(await client.GetStringAsync(_server.BaseUrl + "/v1/disk/resources?path=Contract/Rec1/contract.txt"));
 			Assert.Equal("1", (string)resource["custom_properties"]["name"]);
 			storage.CreateFolder("Contract");
 		}

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using Talneren.CloudFilePublisher;
 using Xunit;
 
@@ -85,7 +86,7 @@ namespace Talneren.Tests
 		}
 
 		[Fact]
-		public void LockCheckPassesForAFreeFileAndThrowsForACheckedOutOne()
+		public async Task LockCheckPassesForAFreeFileAndThrowsForACheckedOutOne()
 		{
 			Upload(1, _first);
 			var path = "/Case/" + _record + "/report.pdf/";
@@ -96,7 +97,7 @@ namespace Talneren.Tests
 			var client = new HttpClient();
 			client.DefaultRequestHeaders.Add("Authorization", "Bearer other");
 			var checkOut = _server.SiteUrl + "/_api/web/GetFileByServerRelativeUrl('/sites/records/Shared Documents" + path + "report_v1.pdf')/CheckOut()";
-			Assert.True(client.PostAsync(checkOut, null).Result.IsSuccessStatusCode);
+			Assert.True((await client.PostAsync(checkOut, null)).IsSuccessStatusCode);
 			Assert.Throws<WebException>(() => _storage.IsFileLockedInStorage("report.pdf", 1, path));
 		}
 
@@ -110,7 +111,7 @@ namespace Talneren.Tests
 		}
 
 		[Fact]
-		public void DriveMembersPublishRenameAndDownload()
+		public async Task DriveMembersPublishRenameAndDownload()
 		{
 			var owner = "owner-" + _record;
 			var file = new OneDriveFileStorage(owner).UploadFile("site.txt", _first);
@@ -119,7 +120,7 @@ namespace Talneren.Tests
 			var link = storage.PublishFile(file.DriveId, file.Id);
 			storage.RenameFile(file.DriveId, file.Id, "renamed.txt");
 
-			Assert.Equal(_first, new HttpClient().GetByteArrayAsync(link).Result);
+			Assert.Equal(_first, await new HttpClient().GetByteArrayAsync(link));
 			Assert.Equal(file.Id, new OneDriveFileStorage(owner).UploadFile("renamed.txt", _first).Id);
 			Assert.Equal(_first, storage.DownloadFileFromPersonalStorage(file.Id));
 			Assert.Equal(_first, storage.DownloadFileFromStorage(file.DriveId, file.Id));
