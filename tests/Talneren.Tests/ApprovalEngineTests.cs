@@ -28,6 +28,17 @@ namespace Talneren.Tests
             return step;
         }
 
+        /// <summary>
+        /// Two parallel steps after the given node, joined before the end.
+        /// </summary>
+        private (ApprovalElement, ApprovalElement) ParallelBlock(INode from, int index = 1, bool waitAll = false)
+        {
+            var a = Step(from, index, waitAll);
+            var b = Step(from, index, waitAll);
+            Link(_end, Link(new LogicalElement(), a, b));
+            return (a, b);
+        }
+
         private static T Link<T>(T node, params INode[] from) where T : INode
         {
             foreach(var f in from)
@@ -96,9 +107,7 @@ namespace Talneren.Tests
         public void RestartFromParallelStepRestartsItsSiblings(bool useApproved, ApprovalStatus approvedSibling)
         {
             var first = Step(_start);
-            var a = Step(first, 2);
-            var b = Step(first, 2);
-            Link(_end, Link(new LogicalElement(), a, b));
+            var (a, b) = ParallelBlock(first, 2);
             _engine.StartFrom(_start);
             _engine.Approve(OpenTask(first), "");
             _engine.Approve(OpenTask(a), "");
@@ -137,9 +146,7 @@ namespace Talneren.Tests
         [Fact]
         public void JoinWaitsForEveryBranchBeforeTheEnd()
         {
-            var a = Step(_start);
-            var b = Step(_start);
-            Link(_end, Link(new LogicalElement(), a, b));
+            var (a, b) = ParallelBlock(_start);
             _engine.StartFrom(_start);
 
             _engine.Approve(OpenTask(a), "");
@@ -192,9 +199,7 @@ namespace Talneren.Tests
         [Fact]
         public void WaitAllBlockDecidesWhenTheLastBranchIsApproved()
         {
-            var a = Step(_start, waitAll: true);
-            var b = Step(_start, waitAll: true);
-            Link(_end, Link(new LogicalElement(), a, b));
+            var (a, b) = ParallelBlock(_start, waitAll: true);
             _engine.StartFrom(_start);
 
             _engine.NotApprove(OpenTask(a), "no");
@@ -209,9 +214,7 @@ namespace Talneren.Tests
         [Fact]
         public void WaitAllBlockReworkCarriesEveryRejectedComment()
         {
-            var a = Step(_start, waitAll: true);
-            var b = Step(_start, waitAll: true);
-            Link(_end, Link(new LogicalElement(), a, b));
+            var (a, b) = ParallelBlock(_start, waitAll: true);
             _engine.StartFrom(_start);
 
             _engine.NotApprove(OpenTask(a), "first");
@@ -252,9 +255,7 @@ namespace Talneren.Tests
         [Fact]
         public void ParallelRejectionStopsTheOtherBranch()
         {
-            var a = Step(_start);
-            var b = Step(_start);
-            Link(_end, Link(new LogicalElement(), a, b));
+            var (a, b) = ParallelBlock(_start);
             _engine.StartFrom(_start);
             var otherTask = OpenTask(b);
 
