@@ -33,39 +33,32 @@ namespace CloudServices
 					if (entry != null || !parentExists)
 						return (409, new { error = entry != null ? "DiskPathPointsToExistentDirectoryError" : "DiskPathDoesntExistsError" });
 					disk[target] = new DiskEntry { IsFolder = true };
-					return (201, new { href = BaseUrl + path + query });
+					return (201, null);
 				case "GET /v1/disk/resources/upload":
 					if (!parentExists || entry != null && parameters["overwrite"] != "true")
 						return (409, new { error = parentExists ? "DiskResourceAlreadyExistsError" : "DiskPathDoesntExistsError" });
-					return (200, new { href = AddUploadAddress(bytes => disk[target] = new DiskEntry { Bytes = bytes }), method = "PUT" });
+					return (200, new { href = AddUploadAddress(bytes => disk[target] = new DiskEntry { Bytes = bytes }) });
 				case "PATCH /v1/disk/resources":
 					if (entry == null)
 						return notFound;
 					entry.Properties.Merge(ParseJson(body)["custom_properties"]);
-					return (200, Describe(target, entry));
+					return (200, Describe(entry));
 				case "PUT /v1/disk/resources/publish":
 					if (entry == null)
 						return notFound;
 					entry.PublicUrl = entry.PublicUrl ?? AddFileAddress(entry, false);
 					return (200, new { href = BaseUrl + "/v1/disk/resources?path=" + HttpUtility.UrlEncode(target) });
 				case "GET /v1/disk/resources":
-					return entry == null ? notFound : (200, Describe(target, entry));
+					return entry == null ? notFound : (200, Describe(entry));
 				case "GET /v1/disk/resources/download":
-					return entry == null || entry.IsFolder ? notFound : (200, new { href = AddFileAddress(entry, false), method = "GET" });
+					return entry == null || entry.IsFolder ? notFound : (200, new { href = AddFileAddress(entry, false) });
 			}
 			return (405, null);
 		}
 
-		private static object Describe(string path, DiskEntry entry)
+		private static object Describe(DiskEntry entry)
 		{
-			return new
-			{
-				path = "disk:/" + path,
-				type = entry.IsFolder ? "dir" : "file",
-				size = entry.Bytes?.Length,
-				public_url = entry.PublicUrl,
-				custom_properties = entry.Properties
-			};
+			return new { public_url = entry.PublicUrl, custom_properties = entry.Properties };
 		}
 	}
 }
