@@ -2,6 +2,7 @@ using BPMSoft.Core.Entities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 
 namespace Talneren.Approval
 {
@@ -232,9 +233,9 @@ namespace Talneren.Approval
                 _approvalHistoryUtils.CancelGroupActivities(activity.Id, element.Id);
             }
 
-            if(!string.IsNullOrEmpty(comment))
+            if(!string.IsNullOrEmpty(comment) && element.Contact != null)
             {
-                _socialUtils.AddMessage("<p>Шаг маршрута завершен с комментарием:</p>" + comment, _document, element.Contact.Id);
+                _socialUtils.AddMessage("<p>Шаг маршрута завершен с комментарием:</p>" + WebUtility.HtmlEncode(comment), _document, element.Contact.Id);
             }
 
             // parentActivity must not be null on this path, because it is dereferenced to complete
@@ -445,10 +446,10 @@ namespace Talneren.Approval
             element.FactDate = DateTime.UtcNow;
             element.Save();
 
-            // The message text is HTML, and the comment is added to it as given.
+            // The message text is HTML, so the comment is added to it encoded.
             if(element.Contact != null)
             {
-                _socialUtils.AddMessage("<p>Шаг маршрута завершен с комментарием:</p>" + comment, _document, element.Contact.Id);
+                _socialUtils.AddMessage("<p>Шаг маршрута завершен с комментарием:</p>" + WebUtility.HtmlEncode(comment), _document, element.Contact.Id);
             }
 
             if((element.Group.Id != Guid.Empty || element.Role.Id != Guid.Empty) && !element.WaitAllBeforeStop && !element.WaitAllGroupMembers)

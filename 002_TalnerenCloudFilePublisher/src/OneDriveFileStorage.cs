@@ -59,18 +59,18 @@ namespace Talneren.CloudFilePublisher
 		{
 			var request = CreateRequest("https://graph.microsoft.com/v1.0/drives/" + storageId + "/items/" + fileId, "PATCH");
 			request.ContentType = "application/json; charset=UTF-8";
-			// The name is concatenated into the JSON, so a quote or backslash in it yields an
-			// invalid body.
-			WriteToRequest(Encoding.UTF8.GetBytes("{\"name\": \"" + fileName + "\"}"), request);
+			WriteToRequest(Encoding.UTF8.GetBytes("{\"name\": " + JsonConvert.ToString(fileName) + "}"), request);
 			// The response is only awaited for its status; a failing status throws WebException.
-			request.GetResponse();
+			request.GetResponse().Close();
 		}
 
 		public byte[] DownloadFileFromPersonalStorage(string fileId)
 		{
-			var webClient = new WebClient();
-			webClient.Headers["Authorization"] = "bearer " + _accessToken;
-			return webClient.DownloadData("https://graph.microsoft.com/v1.0/me/drive/items/" + fileId + "/content");
+			using (var webClient = new WebClient())
+			{
+				webClient.Headers["Authorization"] = "bearer " + _accessToken;
+				return webClient.DownloadData("https://graph.microsoft.com/v1.0/me/drive/items/" + fileId + "/content");
+			}
 		}
 
 		public byte[] DownloadFileFromSharedStorage(string fileId)
@@ -82,9 +82,11 @@ namespace Talneren.CloudFilePublisher
 
 		public byte[] DownloadFileFromStorage(string storageId, string fileId)
 		{
-			var webClient = new WebClient();
-			webClient.Headers["Authorization"] = "bearer " + _accessToken;
-			return webClient.DownloadData("https://graph.microsoft.com/v1.0/drives/" + storageId + "/items/" + fileId + "/content");
+			using (var webClient = new WebClient())
+			{
+				webClient.Headers["Authorization"] = "bearer " + _accessToken;
+				return webClient.DownloadData("https://graph.microsoft.com/v1.0/drives/" + storageId + "/items/" + fileId + "/content");
+			}
 		}
 
 		public string GetSharedFileDriveId(string fileId)

@@ -153,7 +153,7 @@ namespace Talneren.CloudFilePublisher
 		}
 		public void UploadLargeExternalFile(string fileName, byte[] byteArray, int size)
 		{
-			var END_POINT = _siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/" + "Shared Documents" + "')/Files/add(url='" + fileName + "',overwrite=true)";
+			var END_POINT = _siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/" + "Shared Documents" + "')/Files/add(url='" + ReplaceAllInvalidSymbols(fileName, false) + "',overwrite=true)";
 
 			var request = (HttpWebRequest)WebRequest.Create(END_POINT);
 			request.Method = "POST";
@@ -319,7 +319,7 @@ namespace Talneren.CloudFilePublisher
 			request.ContentLength = 0;
 			request.Accept = "application/json;odata=verbose";
 			request.Headers.Add("Authorization", "Bearer " + _accessToken);
-			request.GetResponse();
+			request.GetResponse().Close();
 			// fileName and path are already sanitized and versioned at this point, so
 			// UnlockInStorage uses them as given.
 			UnlockInStorage(fileName, path);
@@ -335,7 +335,7 @@ namespace Talneren.CloudFilePublisher
 			request.ContentLength = 0;
 			request.Accept = "application/json;odata=verbose";
 			request.Headers.Add("Authorization", "Bearer " + _accessToken);
-			request.GetResponse();
+			request.GetResponse().Close();
 		}
 
 		public void RenameFile(string storageId, string fileId, string fileName)
@@ -346,7 +346,7 @@ namespace Talneren.CloudFilePublisher
 			// fileName is put into the JSON unescaped, so a quote or backslash in it breaks the
 			// body.
 			WriteToRequest(System.Text.Encoding.UTF8.GetBytes("{\"name\": \"" + fileName + "\"}"), uploadWebRequest);
-			uploadWebRequest.GetResponse();
+			uploadWebRequest.GetResponse().Close();
 		}
 
 		public byte[] DownloadFileFromPersonalStorage(string fileId)

@@ -30,17 +30,17 @@ namespace Talneren.CloudFilePublisher
 		/// </summary>
 		public void CreateFolder(string folderName)
 		{
-			var action = "https://cloud-api.yandex.net/v1/disk/resources?path=" + folderName;
+			var action = "https://cloud-api.yandex.net/v1/disk/resources?path=" + Uri.EscapeDataString(folderName);
 			var folderRequest = CreateRequest(action, "PUT");
 			try
 			{
-				folderRequest.GetResponse();
+				folderRequest.GetResponse().Close();
 			}
 			catch (WebException ex)
 			{
 				if (ex.Response is HttpWebResponse)
 				{
-					var errorResponse = (HttpWebResponse)ex.Response;
+					using (var errorResponse = (HttpWebResponse)ex.Response)
 					if (errorResponse.StatusCode != HttpStatusCode.Conflict)
 						throw new Exception(ex.Message);
 				}
@@ -55,9 +55,7 @@ namespace Talneren.CloudFilePublisher
 		{
 			CreateFolder(schemaName);
 			CreateFolder(schemaName + "/" + parentEntityName);
-			// Parameters are concatenated without URL encoding, so names containing "&", "#" or
-			// spaces change the query.
-			var action = "https://cloud-api.yandex.net/v1/disk/resources/upload?path=" + fileName + "&fields=href&overwrite=true";
+			var action = "https://cloud-api.yandex.net/v1/disk/resources/upload?path=" + Uri.EscapeDataString(fileName) + "&fields=href&overwrite=true";
 			var request = CreateRequest(action, "GET");
 
 			using (Stream editStream = request.GetResponse().GetResponseStream())
@@ -91,17 +89,17 @@ namespace Talneren.CloudFilePublisher
 
 		public string PublishFile(string path)
 		{
-			var action = "https://cloud-api.yandex.net/v1/disk/resources/publish?path=" + path;
+			var action = "https://cloud-api.yandex.net/v1/disk/resources/publish?path=" + Uri.EscapeDataString(path);
 			var publishFileRequest = CreateRequest(action, "PUT");
 			using (Stream editStream = publishFileRequest.GetResponse().GetResponseStream())
 			using (StreamReader sr = new StreamReader(editStream))
 			{
 				var result = sr.ReadToEnd();
-				// Any response body containing the text "error" makes the method return null
-				// without asking for the URL.
-				if (!result.Contains("error"))
+				// A response body with an "error" member makes the method return null without
+				// asking for the URL.
+				if (!result.Contains("\"error\""))
 				{
-					action = "https://cloud-api.yandex.net/v1/disk/resources?path=" + path + "&fields=public_url";
+					action = "https://cloud-api.yandex.net/v1/disk/resources?path=" + Uri.EscapeDataString(path) + "&fields=public_url";
 					var getUrlRequest = CreateRequest(action, "GET");
 
 					using (Stream editStreamUrl = getUrlRequest.GetResponse().GetResponseStream())
@@ -122,17 +120,17 @@ namespace Talneren.CloudFilePublisher
 
 		public void RenameFile(string filePath)
 		{
-			var action = "https://cloud-api.yandex.net/v1/disk/resources?path=" + filePath;
+			var action = "https://cloud-api.yandex.net/v1/disk/resources?path=" + Uri.EscapeDataString(filePath);
 			var request = CreateRequest(action, "PATCH");
 			request.ContentType = "application/json";
 			WriteToRequest(System.Text.Encoding.UTF8.GetBytes("{\"custom_properties\":{\"name\":\"1\"}}"), request);
-			request.GetResponse();
+			request.GetResponse().Close();
 		}
 
 		public byte[] DownloadFileFromStorage(string path)
 		{
 			
-			var action = "https://cloud-api.yandex.net/v1/disk/resources/download?path=" + path + "&fields=href";
+			var action = "https://cloud-api.yandex.net/v1/disk/resources/download?path=" + Uri.EscapeDataString(path) + "&fields=href";
 			var request = CreateRequest(action, "GET");
 
 			using (Stream editStream = request.GetResponse().GetResponseStream())

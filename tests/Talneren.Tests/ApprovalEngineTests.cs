@@ -128,11 +128,11 @@ namespace Talneren.Tests
             Link(_end, second);
             _engine.StartFrom(_start);
 
-            _engine.Approve(OpenTask(first), "fine");
+            _engine.Approve(OpenTask(first), "fine <b>& done</b>");
 
             Assert.Equal(ApprovalStatus.InProcess, second.Status);
             var message = Assert.Single(_store.Messages);
-            Assert.EndsWith("fine", message.Text);
+            Assert.EndsWith("fine &lt;b&gt;&amp; done&lt;/b&gt;", message.Text);
             Assert.Equal(first.Contact.Id, message.ContactId);
 
             _engine.Approve(OpenTask(second), "");
@@ -182,13 +182,14 @@ namespace Talneren.Tests
         {
             var step = Step(_start);
             step.WaitAllGroupMembers = true;
+            step.Contact = null;
             var next = Step(step, 2);
             Link(_end, next);
             _engine.StartFrom(_start);
             var parent = new Activity { Document = _document };
             _store.Activities.Add(parent);
 
-            _engine.Approve(OpenTask(step), "", parent, hasNotApproved, hasNotCompleted);
+            _engine.Approve(OpenTask(step), "done", parent, hasNotApproved, hasNotCompleted);
 
             Assert.Equal(stepStatus, step.Status);
             Assert.Equal(documentStatus, _document.Status);
@@ -235,19 +236,19 @@ namespace Talneren.Tests
             _engine.StartFrom(_start);
             _document.IsNewRoute = isNewRoute;
 
-            _engine.NotApprove(OpenTask(step), "fix it");
+            _engine.NotApprove(OpenTask(step), "fix <it>");
 
             Assert.Equal(DocumentStatus.NeedWork, _document.Status);
             Assert.False(_document.IsApproved);
             Assert.Equal(ApprovalStatus.NotApproved, step.Status);
-            Assert.EndsWith("fix it", Assert.Single(_store.Messages).Text);
+            Assert.EndsWith("fix &lt;it&gt;", Assert.Single(_store.Messages).Text);
             if(isNewRoute)
             {
                 Assert.Null(Rework());
             }
             else
             {
-                Assert.Equal("fix it", Rework().Comment);
+                Assert.Equal("fix <it>", Rework().Comment);
                 Assert.Same(_document.Owner, Rework().Owner);
             }
         }

@@ -50,15 +50,16 @@ namespace Talneren.Tests
 		{
 			var storage = new YandexDiskFileStorage(_owner);
 
-			var result = storage.UploadFile("Contract", "Rec1", "Contract/Rec1/contract.txt", _bytes);
+			var path = "Contract/Rec&1/error #1+.txt";
+			var result = storage.UploadFile("Contract", "Rec&1", path, _bytes);
 			var publicUrl = storage.PublishFile(result.PathToFile);
 
-			Assert.Equal("Contract/Rec1/contract.txt", result.PathToFile);
+			Assert.Equal(path, result.PathToFile);
 			Assert.Equal(_bytes, await new HttpClient().GetByteArrayAsync(publicUrl));
 			Assert.Equal(_bytes, storage.DownloadFileFromStorage(result.PathToFile));
 			var client = new HttpClient();
 			client.DefaultRequestHeaders.Add("Authorization", _owner);
-			var resource = JObject.Parse(await client.GetStringAsync(_server.BaseUrl + "/v1/disk/resources?path=Contract/Rec1/contract.txt"));
+			var resource = JObject.Parse(await client.GetStringAsync(_server.BaseUrl + "/v1/disk/resources?path=" + Uri.EscapeDataString(path)));
 			Assert.Equal("1", (string)resource["custom_properties"]["name"]);
 			storage.CreateFolder("Contract");
 		}

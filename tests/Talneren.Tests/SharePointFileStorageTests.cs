@@ -46,12 +46,12 @@ namespace Talneren.Tests
 		[Fact]
 		public void LargeUploadReplacesTheFileAtTheRoot()
 		{
-			var name = _record + "_v1.bin";
+			var name = "o'" + _record + "#_v1.bin";
 			_storage.UploadLargeExternalFile(name, _first, _first.Length);
 
 			_storage.UploadLargeExternalFile(name, _second, _second.Length);
 
-			Assert.Equal(_second, _storage.GetExternalFileBytes(_record + ".bin", "", 1));
+			Assert.Equal(_second, _storage.GetExternalFileBytes("o'" + _record + "#.bin", "", 1));
 		}
 
 		[Fact]
