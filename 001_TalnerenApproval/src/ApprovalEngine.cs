@@ -256,7 +256,11 @@ namespace Talneren.Approval
                 }
                 else if(!hasNotApproved && !hasNotCompleted)
                 {
-                    if(!IsLastElement(element))
+                    // The step counts as passed before the route moves on, so that a join after it
+                    // can open; with wait-all, the join is left to the check below.
+                    element.Status = GetPositiveApprovalStatus(element.ElementType);
+                    element.Save();
+                    if(!IsLastElement(element) && !element.WaitAllBeforeStop)
                     {
                         ContinueToNextElement(element);
                     }
@@ -267,8 +271,6 @@ namespace Talneren.Approval
                         ApproveDocument(element);
                     }
                     _activityFactory.CompleteActivity(parentActivity.Id, new Guid("4BDBB88F-58E6-DF11-971B-001D60E938C6"), element.ElementType, true);
-                    element.Status = GetPositiveApprovalStatus(element.ElementType);
-                    element.Save();
                 }
             }
 

@@ -143,16 +143,21 @@ namespace Talneren.Tests
             Assert.Empty(_store.Steps);
         }
 
-        [Fact]
-        public void JoinWaitsForEveryBranchBeforeTheEnd()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void JoinWaitsForEveryBranchBeforeTheEnd(bool lastIsWaitAllMembersStep)
         {
             var (a, b) = ParallelBlock(_start);
+            b.WaitAllGroupMembers = lastIsWaitAllMembersStep;
             _engine.StartFrom(_start);
 
             _engine.Approve(OpenTask(a), "");
             Assert.Equal(DocumentStatus.Approval, _document.Status);
 
-            _engine.Approve(OpenTask(b), "");
+            var parent = new Activity { Document = _document };
+            _store.Activities.Add(parent);
+            _engine.Approve(OpenTask(b), "", parent);
             Assert.True(_document.IsApproved);
         }
 
