@@ -91,8 +91,7 @@ namespace Talneren.Approval
                     {
                         if(useApprovedElementOnRouteRestart)
                         {
-                            var ae = (IApprovalElement)e;
-                            activities = StartApprovalForElement(ae, false);
+                            activities = StartApprovalForElement((IApprovalElement)e, false);
                         }
                         else
                         {
@@ -100,8 +99,7 @@ namespace Talneren.Approval
                             if(approvalStatus != ApprovalStatus.Approved && approvalStatus != ApprovalStatus.Completed
                                 && approvalStatus != ApprovalStatus.Familiarized && approvalStatus != ApprovalStatus.Signed)
                             {
-                                var ae = (IApprovalElement)e;
-                                activities = StartApprovalForElement(ae, false);
+                                activities = StartApprovalForElement((IApprovalElement)e, false);
                             }
                         }
 
@@ -119,18 +117,18 @@ namespace Talneren.Approval
         /// A rejected step is restarted by deleting every action upstream of it. Its siblings are
         /// then taken off the template route.
         /// </summary>
-        private ICollection<Entity> StartApprovalForElement(IApprovalElement element, bool isProcces = false)
+        private ICollection<Entity> StartApprovalForElement(IApprovalElement element, bool isProcess = false)
         {
             if(element.Status == ApprovalStatus.NotApproved)
             {
                 DeletePrevElements(element);
-                foreach(var input in element.Inputs[0].Start.Outputs)
+                foreach(var output in element.Inputs[0].Start.Outputs)
                 {
-                    if(!(input.Start is StartNode))
+                    if(!(output.Start is StartNode))
                     {
-                        IApprovalElement i = (IApprovalElement)input.End;
-                        i.IsTemplateRoute = false;
-                        i.Save();
+                        IApprovalElement sibling = (IApprovalElement)output.End;
+                        sibling.IsTemplateRoute = false;
+                        sibling.Save();
                     }
                 }
             }
@@ -139,7 +137,7 @@ namespace Talneren.Approval
             element.Status = ApprovalStatus.InProcess;
             element.Comment = " ";
             element.Save();
-            return _activityFactory.CreateRouteActivities(element, isProcces);
+            return _activityFactory.CreateRouteActivities(element, isProcess);
         }
 
         /// <summary>
@@ -153,8 +151,7 @@ namespace Talneren.Approval
             {
                 if(input.Start.Type == NodeType.Action)
                 {
-                    IApprovalElement i = (IApprovalElement)input.Start;
-                    i.Delete();
+                    ((IApprovalElement)input.Start).Delete();
                 }
                 DeletePrevElements(input.Start);
             }
@@ -324,8 +321,7 @@ namespace Talneren.Approval
             {
                 if(output.End.Type == NodeType.Action)
                 {
-                    IApprovalElement c = (IApprovalElement)output.End;
-                    StartApprovalForElement(c);
+                    StartApprovalForElement((IApprovalElement)output.End);
                 }
                 else if(output.End.Type == NodeType.Logical)
                 {
@@ -336,8 +332,7 @@ namespace Talneren.Approval
                         {
                             if(op.End.Type == NodeType.Action)
                             {
-                                IApprovalElement c = (IApprovalElement)op.End;
-                                StartApprovalForElement(c);
+                                StartApprovalForElement((IApprovalElement)op.End);
                             }
                             else if(op.End.Type == NodeType.End)
                             {
@@ -355,9 +350,9 @@ namespace Talneren.Approval
             {
                 if(input.Start.Type == NodeType.Action)
                 {
-                    IApprovalElement i = (IApprovalElement)input.Start;
-                    if(i.Status != ApprovalStatus.Approved && i.Status != ApprovalStatus.Familiarized && i.Status != ApprovalStatus.Completed
-                        && i.Status != ApprovalStatus.Signed)
+                    IApprovalElement inputElement = (IApprovalElement)input.Start;
+                    if(inputElement.Status != ApprovalStatus.Approved && inputElement.Status != ApprovalStatus.Familiarized && inputElement.Status != ApprovalStatus.Completed
+                        && inputElement.Status != ApprovalStatus.Signed)
                     {
                         return false;
                     }
@@ -374,8 +369,8 @@ namespace Talneren.Approval
             {
                 if(input.Start.Type == NodeType.Action)
                 {
-                    IApprovalElement i = (IApprovalElement)input.Start;
-                    if(i.Status == ApprovalStatus.InProcess)
+                    IApprovalElement inputElement = (IApprovalElement)input.Start;
+                    if(inputElement.Status == ApprovalStatus.InProcess)
                     {
                         return false;
                     }
@@ -389,8 +384,8 @@ namespace Talneren.Approval
         /// </summary>
         private bool IsLastElement(INode node)
         {
-            ITransition o = node.Outputs.FirstOrDefault(t => t.End.Type == NodeType.End);
-            if(o != null)
+            ITransition transitionToEnd = node.Outputs.FirstOrDefault(t => t.End.Type == NodeType.End);
+            if(transitionToEnd != null)
             {
                 return true;
             }
@@ -416,11 +411,11 @@ namespace Talneren.Approval
             {
                 if(input.Start.Type == NodeType.Action)
                 {
-                    IApprovalElement i = (IApprovalElement)input.Start;
-                    if(i.Status == ApprovalStatus.NotApproved ||
-                        i.Status == ApprovalStatus.NotFamiliarized ||
-                        i.Status == ApprovalStatus.NotCompleted ||
-                        i.Status == ApprovalStatus.NotSigned)
+                    IApprovalElement inputElement = (IApprovalElement)input.Start;
+                    if(inputElement.Status == ApprovalStatus.NotApproved ||
+                        inputElement.Status == ApprovalStatus.NotFamiliarized ||
+                        inputElement.Status == ApprovalStatus.NotCompleted ||
+                        inputElement.Status == ApprovalStatus.NotSigned)
                     {
                         return true;
                     }
@@ -470,7 +465,7 @@ namespace Talneren.Approval
                     {
                         if(element.WaitAllBeforeStop)
                         {
-                            if(IsAllParallelDone((ILogicalElement)element.Outputs[0].End))
+                            if(IsAllParallelDone(element.Outputs[0].End))
                             {
                                 FinalNotApprove(element, comment);
                             }
@@ -492,7 +487,7 @@ namespace Talneren.Approval
             {
                 if(element.WaitAllBeforeStop)
                 {
-                    if(IsAllParallelDone((ILogicalElement)element.Outputs[0].End))
+                    if(IsAllParallelDone(element.Outputs[0].End))
                     {
                         FinalNotApprove(element, comment);
                     }
@@ -521,13 +516,13 @@ namespace Talneren.Approval
             {
                 if(input.Start.Type == NodeType.Action)
                 {
-                    IApprovalElement i = (IApprovalElement)input.Start;
-                    if(i.Status == ApprovalStatus.NotApproved ||
-                        i.Status == ApprovalStatus.NotFamiliarized ||
-                        i.Status == ApprovalStatus.NotCompleted ||
-                        i.Status == ApprovalStatus.NotSigned)
+                    IApprovalElement inputElement = (IApprovalElement)input.Start;
+                    if(inputElement.Status == ApprovalStatus.NotApproved ||
+                        inputElement.Status == ApprovalStatus.NotFamiliarized ||
+                        inputElement.Status == ApprovalStatus.NotCompleted ||
+                        inputElement.Status == ApprovalStatus.NotSigned)
                     {
-                        comments.Add(i.Comment);
+                        comments.Add(inputElement.Comment);
                     }
                 }
             }
@@ -545,14 +540,14 @@ namespace Talneren.Approval
             // A step with no outputs throws here and is ignored, so the given comment is kept.
             try
             {
-                var isBreakEnd = element.Outputs[0].End as ILogicalElement;
-                if(isBreakEnd != null)
+                var logicalElement = element.Outputs[0].End as ILogicalElement;
+                if(logicalElement != null)
                 {
-                    List<string> a = GetAllComments((ILogicalElement)(element.Outputs[0].End));
-                    if(a.Count > 1)
+                    List<string> comments = GetAllComments(logicalElement);
+                    if(comments.Count > 1)
                     {
                         comment = "";
-                        foreach(var c in a)
+                        foreach(var c in comments)
                         {
                             comment += "\n" + c;
                         }

@@ -9,7 +9,7 @@ namespace Talneren.Approval
     /// </summary>
     public interface IActivityFactory
     {
-        ICollection<Entity> CreateRouteActivities(IApprovalElement element, bool isProcces);
+        ICollection<Entity> CreateRouteActivities(IApprovalElement element, bool isProcess);
         IActivity CreateToWorkActivity(string comment);
         void CancelActivities(IApprovalElement element);
         void CompleteActivity(Guid id, Guid activityStatus, ElementType elementType, bool isApprove);

@@ -19,7 +19,7 @@ namespace ApprovalPlatform
             _document = document;
         }
 
-        public ICollection<Entity> CreateRouteActivities(IApprovalElement element, bool isProcces)
+        public ICollection<Entity> CreateRouteActivities(IApprovalElement element, bool isProcess)
         {
             return new List<Entity> { Add(new Activity { ApprovalElement = element, Document = _document, Owner = element.Contact }) };
         }
