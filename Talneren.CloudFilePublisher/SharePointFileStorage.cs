@@ -119,9 +119,9 @@ namespace Talneren.CloudFilePublisher
 		public void GetExternalFile(string fileName, int fileNumber, string filePath, BinaryWriter binaryWriter)
 		{
 			filePath = ReplaceAllInvalidSymbols(filePath, true);
-			var END_POINT = _siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/" + "Shared Documents" + "/" + filePath + "')/Files('" + PrepareFileName(fileName, fileNumber) + "')/$value";
+			var endPoint = _siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/" + "Shared Documents" + "/" + filePath + "')/Files('" + PrepareFileName(fileName, fileNumber) + "')/$value";
 
-			var request = (HttpWebRequest)WebRequest.Create(END_POINT);
+			var request = (HttpWebRequest)WebRequest.Create(endPoint);
 			request.Method = "GET";
 			request.Accept = "application/json";
 			request.Headers.Add("Authorization", "Bearer " + _accessToken);
@@ -153,9 +153,9 @@ namespace Talneren.CloudFilePublisher
 		}
 		public void UploadLargeExternalFile(string fileName, byte[] byteArray, int size)
 		{
-			var END_POINT = _siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/" + "Shared Documents" + "')/Files/add(url='" + ReplaceAllInvalidSymbols(fileName, false) + "',overwrite=true)";
+			var endPoint = _siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/" + "Shared Documents" + "')/Files/add(url='" + ReplaceAllInvalidSymbols(fileName, false) + "',overwrite=true)";
 
-			var request = (HttpWebRequest)WebRequest.Create(END_POINT);
+			var request = (HttpWebRequest)WebRequest.Create(endPoint);
 			request.Method = "POST";
 			request.ContentLength = size;
 			request.Accept = "application/json";
@@ -224,31 +224,31 @@ namespace Talneren.CloudFilePublisher
 		/// </summary>
 		private string CreateFolders(string entitySchemaName, string parentEntityName, string fileName)
 		{
-			List<string> strings =
+			List<string> folders =
 			 new List<string>
 			 {
 				 ReplaceAllInvalidSymbols(entitySchemaName, true),
 				 ReplaceAllInvalidSymbols(parentEntityName, true),
 				 ReplaceAllInvalidSymbols(fileName, true)
 			 };
-			var s = "";
+			var path = "";
 
-			// Only works for exactly three levels. The i > 1 branch prepends strings[0] once and
+			// Only works for exactly three levels. The i > 1 branch prepends folders[0] once and
 			// does not join every earlier level.
-			for (int i = 0; i < strings.Count; i++)
+			for (int i = 0; i < folders.Count; i++)
 			{
-				s = strings[i];
+				path = folders[i];
 				if (i > 0)
 				{
-					s = strings[i - 1] + "/" + s;
+					path = folders[i - 1] + "/" + path;
 					if (i > 1)
-						s = strings[0] + "/" + s;
+						path = folders[0] + "/" + path;
 				}
-				if (!GetIsFoldersExist(s))
-					CreateFolder(_siteUrl + "/_api/web/folders/AddUsingPath(DecodedUrl='" + _uri.AbsolutePath + "/" + "Shared Documents" + "/" + s + "')");
+				if (!GetIsFoldersExist(path))
+					CreateFolder(_siteUrl + "/_api/web/folders/AddUsingPath(DecodedUrl='" + _uri.AbsolutePath + "/" + "Shared Documents" + "/" + path + "')");
 			}
 
-			return s;
+			return path;
 		}
 		public string UploadExternalFile(string fileName, byte[] byteArray, int size, string entitySchemaName, string parentEntityName, int versionNumber)
 		{
@@ -276,8 +276,7 @@ namespace Talneren.CloudFilePublisher
 					var buffer = readStream.ReadToEnd();
 					// Returns the link field of the upload response, which maps to the linkingurl
 					// property.
-					var url = JsonConvert.DeserializeObject<FileUploadResponse>((string)buffer).linkingurl;
-					return url;
+					return JsonConvert.DeserializeObject<FileUploadResponse>(buffer).linkingurl;
 
 				}
 			}
@@ -289,12 +288,12 @@ namespace Talneren.CloudFilePublisher
 
 		public string PublishFile(string storageId, string fileId)
 		{
-			var uploadWebRequest = CreateRequest("https://graph.microsoft.com/v1.0/drives/" + storageId + "/items/" + fileId + "/createLink", "POST");
-			uploadWebRequest.ContentType = "application/json";
+			var request = CreateRequest("https://graph.microsoft.com/v1.0/drives/" + storageId + "/items/" + fileId + "/createLink", "POST");
+			request.ContentType = "application/json";
 			// Asks for an editable link that anyone can open without signing in.
-			WriteToRequest(System.Text.Encoding.ASCII.GetBytes("{\"type\": \"edit\",\"scope\": \"anonymous\"}"), uploadWebRequest);
-			using (Stream editStream = uploadWebRequest.GetResponse().GetResponseStream())
-			using (StreamReader sr = new StreamReader(editStream))
+			WriteToRequest(System.Text.Encoding.ASCII.GetBytes("{\"type\": \"edit\",\"scope\": \"anonymous\"}"), request);
+			using (Stream responseStream = request.GetResponse().GetResponseStream())
+			using (StreamReader sr = new StreamReader(responseStream))
 			using (JsonReader reader = new JsonTextReader(sr))
 			{
 				return _serializer.Deserialize<LinkResponseDto>(reader).Link.WebUrl;
@@ -340,13 +339,13 @@ namespace Talneren.CloudFilePublisher
 
 		public void RenameFile(string storageId, string fileId, string fileName)
 		{
-			var action = "https://graph.microsoft.com/v1.0/drives/" + storageId + "/items/" + fileId + "";
-			var uploadWebRequest = CreateRequest(action, "PATCH");
-			uploadWebRequest.ContentType = "application/json; charset=UTF-8";
+			var action = "https://graph.microsoft.com/v1.0/drives/" + storageId + "/items/" + fileId;
+			var request = CreateRequest(action, "PATCH");
+			request.ContentType = "application/json; charset=UTF-8";
 			// fileName is put into the JSON unescaped, so a quote or backslash in it breaks the
 			// body.
-			WriteToRequest(System.Text.Encoding.UTF8.GetBytes("{\"name\": \"" + fileName + "\"}"), uploadWebRequest);
-			uploadWebRequest.GetResponse().Close();
+			WriteToRequest(System.Text.Encoding.UTF8.GetBytes("{\"name\": \"" + fileName + "\"}"), request);
+			request.GetResponse().Close();
 		}
 
 		public byte[] DownloadFileFromPersonalStorage(string fileId)
@@ -369,11 +368,11 @@ namespace Talneren.CloudFilePublisher
 
 		public string GetSharedFileDriveId(string fileId)
 		{
-			var downloadWebRequest = CreateRequest("https://graph.microsoft.com/v1.0/me/drive/sharedWithMe", "GET");
-			downloadWebRequest.ContentType = "application/json";
+			var request = CreateRequest("https://graph.microsoft.com/v1.0/me/drive/sharedWithMe", "GET");
+			request.ContentType = "application/json";
 
-			using (Stream connectionStream = downloadWebRequest.GetResponse().GetResponseStream())
-			using (StreamReader sr = new StreamReader(connectionStream))
+			using (Stream responseStream = request.GetResponse().GetResponseStream())
+			using (StreamReader sr = new StreamReader(responseStream))
 			using (JsonReader reader = new JsonTextReader(sr))
 			{
 				GetSharedFilesResultDto result = _serializer.Deserialize<GetSharedFilesResultDto>(reader);

@@ -58,8 +58,8 @@ namespace Talneren.CloudFilePublisher
 			var action = "https://cloud-api.yandex.net/v1/disk/resources/upload?path=" + Uri.EscapeDataString(fileName) + "&fields=href&overwrite=true";
 			var request = CreateRequest(action, "GET");
 
-			using (Stream editStream = request.GetResponse().GetResponseStream())
-			using (StreamReader sr = new StreamReader(editStream))
+			using (Stream responseStream = request.GetResponse().GetResponseStream())
+			using (StreamReader sr = new StreamReader(responseStream))
 			using (JsonReader reader = new JsonTextReader(sr))
 			{
 				var result = _serializer.Deserialize<UploadUrl>(reader);
@@ -91,8 +91,8 @@ namespace Talneren.CloudFilePublisher
 		{
 			var action = "https://cloud-api.yandex.net/v1/disk/resources/publish?path=" + Uri.EscapeDataString(path);
 			var publishFileRequest = CreateRequest(action, "PUT");
-			using (Stream editStream = publishFileRequest.GetResponse().GetResponseStream())
-			using (StreamReader sr = new StreamReader(editStream))
+			using (Stream responseStream = publishFileRequest.GetResponse().GetResponseStream())
+			using (StreamReader sr = new StreamReader(responseStream))
 			{
 				var result = sr.ReadToEnd();
 				// A response body with an "error" member makes the method return null without
@@ -102,8 +102,8 @@ namespace Talneren.CloudFilePublisher
 					action = "https://cloud-api.yandex.net/v1/disk/resources?path=" + Uri.EscapeDataString(path) + "&fields=public_url";
 					var getUrlRequest = CreateRequest(action, "GET");
 
-					using (Stream editStreamUrl = getUrlRequest.GetResponse().GetResponseStream())
-					using (StreamReader srUrl = new StreamReader(editStreamUrl))
+					using (Stream urlResponseStream = getUrlRequest.GetResponse().GetResponseStream())
+					using (StreamReader srUrl = new StreamReader(urlResponseStream))
 					using (JsonReader reader = new JsonTextReader(srUrl))
 					{
 						var publicUrl = _serializer.Deserialize<PublicUrl>(reader);
@@ -133,8 +133,8 @@ namespace Talneren.CloudFilePublisher
 			var action = "https://cloud-api.yandex.net/v1/disk/resources/download?path=" + Uri.EscapeDataString(path) + "&fields=href";
 			var request = CreateRequest(action, "GET");
 
-			using (Stream editStream = request.GetResponse().GetResponseStream())
-			using (StreamReader sr = new StreamReader(editStream))
+			using (Stream responseStream = request.GetResponse().GetResponseStream())
+			using (StreamReader sr = new StreamReader(responseStream))
 			using (JsonReader reader = new JsonTextReader(sr))
 			{
 				var result = _serializer.Deserialize<UploadUrl>(reader);
@@ -151,11 +151,11 @@ namespace Talneren.CloudFilePublisher
 		/// </summary>
 		public string GetSharedFileDriveId(string fileId)
 		{
-			var downloadWebRequest = CreateRequest("https://graph.microsoft.com/v1.0/me/drive/sharedWithMe", "GET");
-			downloadWebRequest.ContentType = "application/json";
+			var request = CreateRequest("https://graph.microsoft.com/v1.0/me/drive/sharedWithMe", "GET");
+			request.ContentType = "application/json";
 
-			using (Stream connectionStream = downloadWebRequest.GetResponse().GetResponseStream())
-			using (StreamReader sr = new StreamReader(connectionStream))
+			using (Stream responseStream = request.GetResponse().GetResponseStream())
+			using (StreamReader sr = new StreamReader(responseStream))
 			using (JsonReader reader = new JsonTextReader(sr))
 			{
 				GetSharedFilesResultDto result = _serializer.Deserialize<GetSharedFilesResultDto>(reader);
